@@ -1,0 +1,6 @@
+namespace TelreRex.Exporter.Core;
+
+public interface IArchiveConnectionParameters
+{
+    bool WithAudio { get; }
+}

@@ -1,0 +1,6 @@
+namespace TelreRex.Exporter.Core;
+
+public interface IFrameData
+{
+    int Size { get; }
+}

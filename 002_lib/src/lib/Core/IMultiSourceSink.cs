@@ -1,0 +1,6 @@
+namespace TelreRex.Exporter.Core;
+
+public interface IMultiSourceSink
+{
+    void RegisterSource();
+}

@@ -1,0 +1,7 @@
+namespace TelreRex.Exporter.Core;
+
+public interface IProgressBlock
+{
+    int Progress { get; }
+    IUploadSessionResult? Result { get; }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace TelreRex.Exporter.Codec.MediaMuxer;
+
+/// <summary>
+/// The builder, output and tracks of one muxed segment.
+/// </summary>
+internal sealed record Fmp4Segment(
+    CustomFragmentedMp4Builder Builder,
+    SharpMP4.Builders.FragmentedBlobOutput Output,
+    List<TrackCtx> Tracks);
