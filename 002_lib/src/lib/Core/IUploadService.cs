@@ -3,7 +3,7 @@ namespace TelreRex.Exporter.Core;
 public interface IUploadService
 {
     Task<IUploadSession> OpenUploadAsync(
-        UploadRequest request,
+        UploadSessionParameters request,
         string contentType = "application/octet-stream",
         CancellationToken ct = default);
 }

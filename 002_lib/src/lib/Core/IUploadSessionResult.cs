@@ -1,0 +1,3 @@
+namespace TelreRex.Exporter.Core;
+
+public interface IUploadSessionResult;
