@@ -56,9 +56,8 @@ public class StRefPicSet : IItuSerializable
             if (stRpsIdx == h265Context.SeqParameterSetRbsp.NumShortTermRefPicSets)
             {
                 bitCount += stream.ReadUnsignedIntGolomb(bitCount, ref delta_idx_minus1, "delta_idx_minus1");
-
-                h265Context.OnDeltaIdxMinus1(stRpsIdx);
             }
+            h265Context.OnDeltaIdxMinus1(stRpsIdx, delta_idx_minus1);
 
             bitCount += stream.ReadUnsignedInt(bitCount, 1, ref delta_rps_sign, "delta_rps_sign");
             bitCount += stream.ReadUnsignedIntGolomb(bitCount, ref abs_delta_rps_minus1, "abs_delta_rps_minus1");
@@ -74,6 +73,7 @@ public class StRefPicSet : IItuSerializable
                     bitCount += stream.ReadUnsignedInt(bitCount, 1, ref use_delta_flag[j], "use_delta_flag");
                 }
             }
+            h265Context.OnUseDeltaFlag(stRpsIdx, delta_rps_sign, abs_delta_rps_minus1, used_by_curr_pic_flag, use_delta_flag);
         }
         else
         {
