@@ -10,18 +10,15 @@ public static class StreamHelper
     {
         codecId = audio.AudioCodecType switch
         {
-            CodecType.Aac => AVCodecID.AV_CODEC_ID_AAC,
-            CodecType.G711_U => AVCodecID.AV_CODEC_ID_PCM_MULAW,
-            CodecType.G711_A => AVCodecID.AV_CODEC_ID_PCM_ALAW,
-            CodecType.LinearIntel16 => AVCodecID.AV_CODEC_ID_PCM_S16LE,
-            CodecType.G726 => AVCodecID.AV_CODEC_ID_ADPCM_G726,
-            CodecType.ADPCM_Dvi => AVCodecID.AV_CODEC_ID_ADPCM_G726,
-            CodecType.ADPCM_Dvi4 => AVCodecID.AV_CODEC_ID_ADPCM_G726,
-            CodecType.ADPCM_Dvi8 => AVCodecID.AV_CODEC_ID_ADPCM_G726,
-            CodecType.Gsm => AVCodecID.AV_CODEC_ID_GSM,
+            CodecType.AAC => AVCodecID.AV_CODEC_ID_AAC,
+            CodecType.MuLaw => AVCodecID.AV_CODEC_ID_PCM_MULAW,
+            CodecType.ALaw => AVCodecID.AV_CODEC_ID_PCM_ALAW,
+            CodecType.PCM => AVCodecID.AV_CODEC_ID_PCM_S16LE,
+            CodecType.G726_16k or CodecType.G726_24k or CodecType.G726_32k or CodecType.G726_40k => AVCodecID.AV_CODEC_ID_ADPCM_G726,
+            CodecType.GSM => AVCodecID.AV_CODEC_ID_GSM,
             CodecType.G729 => AVCodecID.AV_CODEC_ID_G729,
             CodecType.G722 => AVCodecID.AV_CODEC_ID_ADPCM_G722,
-            CodecType.Mp3 => AVCodecID.AV_CODEC_ID_MP3,
+            CodecType.MPA => AVCodecID.AV_CODEC_ID_MP3,
             _ => AVCodecID.AV_CODEC_ID_PCM_S16LE,
         };
         frameParameter = new AudioParameter(

@@ -7,6 +7,8 @@ namespace TelreRex.Exporter.Codec.MediaFilter;
 
 internal sealed class VideoFilter : IDisposable
 {
+    // buffersrc.h's flags, which FFmpeg.AutoGen does not generate.
+    private const int AV_BUFFERSRC_FLAG_PUSH = 4, AV_BUFFERSRC_FLAG_KEEP_REF = 8;
     private readonly ILogger _logger;
     private readonly unsafe AVFilterContext* _bufferSrcCtx;
     private readonly unsafe AVFilterContext* _bufferSinkCtx;
@@ -78,7 +80,7 @@ internal sealed class VideoFilter : IDisposable
         _watermarkFrame.Pointer->pkt_dts = frame.Pointer->pkt_dts;
         _watermarkFrame.Pointer->pict_type = AVPictureType.AV_PICTURE_TYPE_NONE;
 
-        error = ffmpeg.av_buffersrc_add_frame_flags(_bufferSrcWatermarkCtx, _watermarkFrame, ffmpeg.AV_BUFFERSRC_FLAG_KEEP_REF);
+        error = ffmpeg.av_buffersrc_add_frame_flags(_bufferSrcWatermarkCtx, _watermarkFrame, AV_BUFFERSRC_FLAG_KEEP_REF);
         if (error < 0)
             return false;
 
@@ -92,11 +94,11 @@ internal sealed class VideoFilter : IDisposable
                 return false;
 
             ffmpeg.av_frame_copy_props(transferred, frame.Pointer);
-            error = ffmpeg.av_buffersrc_add_frame_flags(_bufferSrcCtx, transferred.Pointer, ffmpeg.AV_BUFFERSRC_FLAG_PUSH);
+            error = ffmpeg.av_buffersrc_add_frame_flags(_bufferSrcCtx, transferred.Pointer, AV_BUFFERSRC_FLAG_PUSH);
             return error >= 0;
         }
 
-        error = ffmpeg.av_buffersrc_add_frame_flags(_bufferSrcCtx, frame.Pointer, ffmpeg.AV_BUFFERSRC_FLAG_PUSH);
+        error = ffmpeg.av_buffersrc_add_frame_flags(_bufferSrcCtx, frame.Pointer, AV_BUFFERSRC_FLAG_PUSH);
         return error >= 0;
     }
 

@@ -54,7 +54,60 @@ internal sealed class Fmp4Muxer : PushBlockBase<MediaPacket>
         var segment = _segmentFactory.CreateSegment(sourceConfig, duration);
         _builder = segment.Builder;
         _output = segment.Output;
+        _output.OnFragmentReady += CollectFragment;
         SetTracks(segment.Tracks);
+    }
+
+    /// <summary>
+    /// Mux the packets of every registered source until each has sent its flush packet, uploading the
+    /// fragments as they complete; the last session is completed at the end, the current one aborted on a
+    /// failure or a cancellation.
+    /// </summary>
+    protected override async Task ProcessAsync(CancellationToken cancellationToken)
+    {
+        var lastProgress = 0;
+        var flushes = 0;
+        try
+        {
+            await _sessionProvider.OpenNextAsync(cancellationToken);
+
+            while (flushes < SourceCount)
+            {
+                var packet = await GetNextInputAsync(cancellationToken);
+                if (packet == null)
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    break;
+                }
+
+                using (packet)
+                {
+                    if (packet.IsFlush)
+                    {
+                        flushes++;
+                        continue;
+                    }
+
+                    if (!await PrepareVideoSegmentAsync(packet, cancellationToken))
+                        continue;
+
+                    packet.StreamIndex = _tracksByMediaType.TryGetValue(packet.MediaType, out var track) ? (int)track.TrackId : -1;
+                    ProcessPacket(packet);
+                    await PublishFragmentsAsync(cancellationToken);
+                    lastProgress = UpdateLastProgress(packet, UpdateProgress, lastProgress);
+                }
+            }
+
+            await CompleteSegmentAsync(cancellationToken);
+            Result = _sessionResults[^1];
+            UpdateProgress(100);
+        }
+        catch
+        {
+            await _sessionProvider.AbortCurrentAsync();
+            DrainRemainingPackets();
+            throw;
+        }
     }
 
     /// <summary>
@@ -122,10 +175,8 @@ internal sealed class Fmp4Muxer : PushBlockBase<MediaPacket>
 
             switch (ctx.CodecType)
             {
-                case CodecType.CODEC_H264:
-                case CodecType.CODEC_H265:
-                case CodecType.CODEC_H266:
-                case CodecType.CODEC_AV1:
+                case CodecType.H264:
+                case CodecType.H265:
                 {
                     var nalus = NalUnitReader.ExtractNalus(new(packet.Pointer->data, packet.Pointer->size));
 

@@ -13,5 +13,5 @@ internal sealed class TrackCtx
     public required int NominalSampleDuration { get; init; }
     public required ITrack Track { get; init; }
 
-    public Queue<(TimeSpan Pts, TimeSpan Duration)> PendingTimings { get; } = new();
+    public Queue<(TimeSpan Dts, TimeSpan Pts)> PendingTimings { get; } = new();
 }

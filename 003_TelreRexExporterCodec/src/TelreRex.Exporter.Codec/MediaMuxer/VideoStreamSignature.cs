@@ -47,7 +47,7 @@ public sealed class VideoStreamSignature
     public bool TryGetFrameSize(out int width, out int height)
     {
         width = height = 0;
-        if (Codec != CodecType.JPEG || Parameters.Length < 4)
+        if (Codec != CodecType.MJPEG || Parameters.Length < 4)
             return false;
         var span = Parameters.Span;
         height = (span[0] << 8) | span[1];
@@ -64,7 +64,7 @@ public sealed class VideoStreamSignature
         {
             CodecType.H264 => ExtractNalParameters(accessUnit, IsH264ParameterNal),
             CodecType.H265 => ExtractNalParameters(accessUnit, IsH265ParameterNal),
-            CodecType.JPEG => ExtractJpegFrameSize(accessUnit),
+            CodecType.MJPEG => ExtractJpegFrameSize(accessUnit),
             _ => ReadOnlyMemory<byte>.Empty,
         };
     }

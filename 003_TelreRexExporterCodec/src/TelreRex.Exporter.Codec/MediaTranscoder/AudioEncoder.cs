@@ -32,6 +32,40 @@ internal unsafe partial class AudioEncoder : IDisposable
     }
 
     /// <summary>
+    /// (Re)opens FFmpeg's AAC encoder for planar float input at the given rate and channel count, with a FIFO
+    /// that cuts the input into frames of its frame size.
+    /// </summary>
+    public void Initialize(int sampleRate, int channels)
+    {
+        DisposeCodec();
+
+        var codec = ffmpeg.avcodec_find_encoder(AVCodecID.AV_CODEC_ID_AAC);
+        if (codec == null)
+            throw new InvalidOperationException("AAC encoder not found");
+
+        var context = ffmpeg.avcodec_alloc_context3(codec);
+        context->sample_fmt = AVSampleFormat.AV_SAMPLE_FMT_FLTP;
+        context->sample_rate = sampleRate;
+        ffmpeg.av_channel_layout_default(&context->ch_layout, channels);
+        context->time_base = new AVRational { num = 1, den = sampleRate };
+
+        var result = ffmpeg.avcodec_open2(context, codec, null);
+        if (result < 0)
+        {
+            ffmpeg.avcodec_free_context(&context);
+            FfmpegUtils.ThrowIfError(result, "Failed to open the AAC encoder");
+        }
+
+        _codecContext = context;
+        _sampleRate = sampleRate;
+        _channels = channels;
+        _frameSize = context->frame_size;
+        _fifo = ffmpeg.av_audio_fifo_alloc(AVSampleFormat.AV_SAMPLE_FMT_FLTP, channels, _frameSize);
+        _nextPtsInSamples = 0;
+        _startPtsInitialized = false;
+    }
+
+    /// <summary>
     /// Write one resampled FLTP frame into the FIFO and encode every full frame it then holds.
     /// </summary>
     public List<MediaPacket> Encode(MediaFrame frame, long inputPts, CancellationToken cancellationToken)
@@ -110,6 +144,61 @@ internal unsafe partial class AudioEncoder : IDisposable
             var samplesToRead = Math.Min(available, _frameSize);
             if (!EncodeOneFrame(samplesToRead, packets, cancellationToken))
                 break;
+        }
+    }
+
+    /// <summary>
+    /// Encode the next <paramref name="samples"/> samples of the FIFO as one frame.
+    /// </summary>
+    private bool EncodeOneFrame(int samples, List<MediaPacket> packets, CancellationToken cancellationToken)
+    {
+        var frame = ffmpeg.av_frame_alloc();
+        try
+        {
+            frame->nb_samples = samples;
+            frame->format = (int)AVSampleFormat.AV_SAMPLE_FMT_FLTP;
+            frame->sample_rate = _sampleRate;
+            ffmpeg.av_channel_layout_default(&frame->ch_layout, _channels);
+            if (ffmpeg.av_frame_get_buffer(frame, 0) < 0)
+                return false;
+
+            var read = ffmpeg.av_audio_fifo_read(_fifo, (void**)frame->extended_data, samples);
+            if (read <= 0)
+                return false;
+
+            frame->nb_samples = read;
+            frame->pts = _nextPtsInSamples;
+            _nextPtsInSamples += read;
+
+            if (ffmpeg.avcodec_send_frame(_codecContext, frame) < 0)
+                return false;
+
+            ReceivePackets(packets, cancellationToken);
+            return true;
+        }
+        finally
+        {
+            ffmpeg.av_frame_free(&frame);
+        }
+    }
+
+    /// <summary>
+    /// Take every packet the encoder has ready, timed in ticks from the first input's timestamp. The
+    /// encoder's priming (its initial padding) is counted from that timestamp.
+    /// </summary>
+    private void ReceivePackets(List<MediaPacket> packets, CancellationToken cancellationToken)
+    {
+        while (!cancellationToken.IsCancellationRequested && ffmpeg.avcodec_receive_packet(_codecContext, _encoderPacket) >= 0)
+        {
+            var packet = MediaPacket.AllocateEmpty();
+            ffmpeg.av_packet_move_ref(packet, _encoderPacket);
+            packet.Timestamp = SamplesToTicks(packet.Timestamp + _codecContext->initial_padding);
+            packet.DecompressionTimestamp = SamplesToTicks(packet.DecompressionTimestamp + _codecContext->initial_padding);
+            packet.Duration = SamplesToDurationTicks(packet.Duration);
+            packet.MediaType = AVMediaType.AVMEDIA_TYPE_AUDIO;
+            packet.AudioCodecType = TelreRex.Exporter.Core.CodecType.AAC;
+            packet.SampleRate = _sampleRate;
+            packets.Add(packet);
         }
     }
 

@@ -68,6 +68,35 @@ internal unsafe partial class AudioResampler : IDisposable
         return null;
     }
 
+    /// <summary>
+    /// swr_convert into a new frame of the output format, rate and channels; no input drains what the
+    /// resampler holds.
+    /// </summary>
+    private MediaFrame ConvertInternal(AVFrame* input, int samples)
+    {
+        var frame = MediaFrame.CreateFlushFrame();
+        frame.Pointer->format = (int)_outputFormat;
+        frame.Pointer->sample_rate = _outputSampleRate;
+        frame.Pointer->nb_samples = Math.Max(1, samples);
+        ffmpeg.av_channel_layout_default(&frame.Pointer->ch_layout, _outputChannels);
+
+        try
+        {
+            FfmpegUtils.ThrowIfError(ffmpeg.av_frame_get_buffer(frame, 0), "Failed to allocate the resampled frame");
+            var converted = ffmpeg.swr_convert(_swrContext, frame.Pointer->extended_data, samples,
+                input == null ? null : input->extended_data, input == null ? 0 : input->nb_samples);
+            FfmpegUtils.ThrowIfError(converted, "Failed to resample");
+            frame.Pointer->nb_samples = converted;
+            frame.Pointer->pts = input == null ? ffmpeg.AV_NOPTS_VALUE : input->pts;
+            return frame;
+        }
+        catch
+        {
+            frame.Dispose();
+            throw;
+        }
+    }
+
     // Treat sample rate and channel count as part of the format signature: a same-format frame
     // that comes back at a different rate/layout would otherwise keep the stale context, and
     // swr_convert would silently resample at the wrong ratio. Rebuild on any change.

@@ -65,7 +65,7 @@ public sealed class VideoTranscode : TransformBlockBase<MediaPacket, MediaPacket
         AVCodecID outputCodecId,
         string watermarkText,
         float watermarkOpacity)
-        : base(logger, inputCapacity: 15)
+        : base(logger, maxBufferSize: 15)
     {
         _loggerFactory = loggerFactory;
         _logger = logger;
@@ -80,7 +80,7 @@ public sealed class VideoTranscode : TransformBlockBase<MediaPacket, MediaPacket
         try
         {
             _decoder.Initialize(
-                new DecoderParameter(sourceConfig.Frame, sourceConfig.VideoCodecId, useHackware: true),
+                new DecoderParameter(sourceConfig.Frame, sourceConfig.VideoCodecId, UseHardware: true),
                 true);
             _encoder.Initialize(
                 new EncoderParameter(sourceConfig.Frame, outputCodecId, sourceConfig.Fps, true),
@@ -162,7 +162,7 @@ public sealed class VideoTranscode : TransformBlockBase<MediaPacket, MediaPacket
         MediaPacket packet,
         CancellationToken cancellationToken)
     {
-        if (packet.VideoCodecType != CodecType.None && packet.VideoCodecType != _sourceCodec)
+        if (packet.VideoCodecType != CodecType.Unknown && packet.VideoCodecType != _sourceCodec)
         {
             var newCodecId = packet.VideoCodecType.ToAvCodecId();
             if (newCodecId == AVCodecID.AV_CODEC_ID_NONE)
@@ -175,7 +175,7 @@ public sealed class VideoTranscode : TransformBlockBase<MediaPacket, MediaPacket
                 "Source video codec changed {Old} -> {New}, reopening decoder",
                 _sourceCodec, packet.VideoCodecType);
             await DrainDecoderAsync(cancellationToken);
-            _decoder.Initialize(new DecoderParameter(DecoderHint, newCodecId, useHackware: true), false);
+            _decoder.Initialize(new DecoderParameter(DecoderHint, newCodecId, UseHardware: true), false);
             _sourceCodec = packet.VideoCodecType;
         }
 

@@ -24,6 +24,9 @@ public class MediaFrame : UnsafeWrapper<AVFrame>
         }
     }
 
+    /// <summary>A frame that holds no picture.</summary>
+    public unsafe bool IsFlush => IsDisposed || Pointer->buf[0] == null;
+
     public unsafe AVSampleFormat SampleFormat => !IsDisposed
         ? (AVSampleFormat)Pointer->format
         : AVSampleFormat.AV_SAMPLE_FMT_NONE;

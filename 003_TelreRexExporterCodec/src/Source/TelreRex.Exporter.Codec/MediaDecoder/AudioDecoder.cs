@@ -19,6 +19,40 @@ internal class AudioDecoder : IDisposable
     public unsafe bool IsInitialized => _codecContext != null;
 
     /// <summary>
+    /// (Re)opens the decoder for the codec, rate and channel count of the packets that follow.
+    /// </summary>
+    public unsafe void Initialize(CodecType codecType, int sampleRate, int channels)
+    {
+        DisposeCodec();
+
+        var codecId = ToAVCodecID(codecType);
+        var codec = avcodec_find_decoder(codecId);
+        if (codec == null)
+            throw new NotSupportedException($"Codec {codecType} has no decoder");
+
+        _codecContext = avcodec_alloc_context3(codec);
+        _codecContext->sample_rate = sampleRate;
+        av_channel_layout_default(&_codecContext->ch_layout, channels);
+        if (codecId == AVCodecID.AV_CODEC_ID_ADPCM_G726)
+            _codecContext->bits_per_coded_sample = GetBitsPerSample(codecType);
+
+        if (codecId == AVCodecID.AV_CODEC_ID_AAC)
+        {
+            var config = BuildAudioSpecificConfig(sampleRate, channels);
+            _codecContext->extradata = (byte*)av_mallocz((ulong)(config.Length + AV_INPUT_BUFFER_PADDING_SIZE));
+            _codecContext->extradata_size = config.Length;
+            config.CopyTo(new Span<byte>(_codecContext->extradata, config.Length));
+        }
+
+        var result = avcodec_open2(_codecContext, codec, null);
+        if (result < 0)
+        {
+            DisposeCodec();
+            FfmpegUtils.ThrowIfError(result, $"Failed to open the {codecType} decoder");
+        }
+    }
+
+    /// <summary>
     /// Builds an AAC-LC AudioSpecificConfig usable as FFmpeg extradata
     /// </summary>
     private static byte[] BuildAudioSpecificConfig(int sampleRate, int channels)
@@ -103,14 +137,14 @@ internal class AudioDecoder : IDisposable
     {
         return codecType switch
         {
-            CodecType.Gsm => AVCodecID.AV_CODEC_ID_GSM,
-            CodecType.PcmMulaw => AVCodecID.AV_CODEC_ID_PCM_MULAW,
-            CodecType.PcmAlaw => AVCodecID.AV_CODEC_ID_PCM_ALAW,
-            CodecType.G726_16 or CodecType.G726_24 or CodecType.G726_32 or CodecType.G726_40 => AVCodecID.AV_CODEC_ID_ADPCM_G726,
+            CodecType.GSM => AVCodecID.AV_CODEC_ID_GSM,
+            CodecType.MuLaw => AVCodecID.AV_CODEC_ID_PCM_MULAW,
+            CodecType.ALaw => AVCodecID.AV_CODEC_ID_PCM_ALAW,
+            CodecType.G726_16k or CodecType.G726_24k or CodecType.G726_32k or CodecType.G726_40k => AVCodecID.AV_CODEC_ID_ADPCM_G726,
             CodecType.G729 => AVCodecID.AV_CODEC_ID_G729,
-            CodecType.Aac => AVCodecID.AV_CODEC_ID_AAC,
-            CodecType.Mp3 => AVCodecID.AV_CODEC_ID_MP3,
-            CodecType.Pcm => AVCodecID.AV_CODEC_ID_PCM_S16LE,
+            CodecType.AAC => AVCodecID.AV_CODEC_ID_AAC,
+            CodecType.MPA => AVCodecID.AV_CODEC_ID_MP3,
+            CodecType.PCM => AVCodecID.AV_CODEC_ID_PCM_S16LE,
 
             _ => throw new NotSupportedException($"Codec {codecType} not supported")
         };
@@ -120,10 +154,10 @@ internal class AudioDecoder : IDisposable
     {
         return codecType switch
         {
-            CodecType.G726_16 => 2,
-            CodecType.G726_24 => 3,
-            CodecType.G726_32 => 4,
-            CodecType.G726_40 => 5,
+            CodecType.G726_16k => 2,
+            CodecType.G726_24k => 3,
+            CodecType.G726_32k => 4,
+            CodecType.G726_40k => 5,
             _ => 4
         };
     }

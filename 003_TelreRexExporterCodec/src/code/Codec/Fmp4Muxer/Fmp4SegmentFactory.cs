@@ -169,7 +169,7 @@ internal sealed class Fmp4SegmentFactory
         {
             TrackId = audioTrack.TrackID,
             MediaType = AVMediaType.AVMEDIA_TYPE_AUDIO,
-            CodecType = CodecType.CODEC_TYPE_PCM_S16LE,
+            CodecType = CodecType.PCM,
             Timescale = Math.Max(1u, audioTrack.Timescale),
             NominalSampleDuration = Math.Max(1, audioTrack.DefaultSampleDuration),
             Track = audioTrack,
@@ -202,7 +202,7 @@ internal sealed class Fmp4SegmentFactory
         {
             TrackId = subtitleTrack.TrackID,
             MediaType = AVMediaType.AVMEDIA_TYPE_SUBTITLE,
-            CodecType = CodecType.CODEC_TYPE_SUBTITLE,
+            CodecType = CodecType.MOV_TEXT,
             Timescale = Math.Max(1u, subtitleTrack.Timescale),
             NominalSampleDuration = Math.Max(1, subtitleTrack.DefaultSampleDuration),
             Track = subtitleTrack,

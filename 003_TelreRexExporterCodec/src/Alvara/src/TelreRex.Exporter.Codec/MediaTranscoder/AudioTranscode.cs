@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using TelreRex.Exporter.Codec.Common;
 using TelreRex.Exporter.Codec.Exceptions;
-using TelreRex.Exporter.Codec.MediaCodec;
 using TelreRex.Exporter.Codec.MediaDecoder;
 using TelreRex.Exporter.Core;
 
@@ -128,6 +127,26 @@ public partial class AudioTranscode : TransformBlockBase<MediaPacket, MediaPacke
         }
 
         return true;
+    }
+
+    /// <summary>
+    /// A zeroed planar float frame of <paramref name="samples"/> samples at the target rate and channels.
+    /// </summary>
+    private unsafe MediaFrame? CreateSilenceFrame(int samples)
+    {
+        var frame = MediaFrame.CreateFlushFrame();
+        frame.Pointer->format = (int)FFmpeg.AutoGen.AVSampleFormat.AV_SAMPLE_FMT_FLTP;
+        frame.Pointer->nb_samples = samples;
+        frame.Pointer->sample_rate = _sampleRate;
+        FFmpeg.AutoGen.ffmpeg.av_channel_layout_default(&frame.Pointer->ch_layout, _channels);
+        if (FFmpeg.AutoGen.ffmpeg.av_frame_get_buffer(frame, 0) < 0)
+        {
+            frame.Dispose();
+            return null;
+        }
+
+        FFmpeg.AutoGen.ffmpeg.av_samples_set_silence(frame.Pointer->extended_data, 0, samples, _channels, FFmpeg.AutoGen.AVSampleFormat.AV_SAMPLE_FMT_FLTP);
+        return frame;
     }
 
     private async Task<bool> ProcessAudioPacketAsync(MediaPacket packet, CancellationToken cancellationToken)
