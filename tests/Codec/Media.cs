@@ -5,6 +5,7 @@ using FFmpeg.AutoGen;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using TelreRex.Exporter.Codec.Common;
+using TelreRex.Exporter.Codec.Models;
 using TelreRex.Exporter.Core;
 
 namespace TelreRex.Exporter.Tests.Codec;
@@ -47,6 +48,17 @@ internal static class Media
     public static byte[] H264(string size, double seconds, params string[] extra) =>
         Make("h264", ["-f", "lavfi", "-i", $"testsrc=size={size}:rate=25:duration={seconds}", .. extra, "-c:v", "libx264", "-bf", "0",
             "-g", "25", "-x264-params", "aud=1", "-pix_fmt", "yuv420p", "-f", "h264"]);
+
+    public static SourceParameter Source(AVCodecID codec) =>
+        new("camera", new FrameParameter(320, 240, AVPixelFormat.AV_PIX_FMT_YUV420P), codec, null, AVCodecID.AV_CODEC_ID_NONE, 25);
+
+    // One second of JPEG frames, split at their start of image markers.
+    public static List<byte[]> Jpegs(string size)
+    {
+        var mjpeg = Make("mjpeg", "-f", "lavfi", "-i", $"testsrc=size={size}:rate=25:duration=1", "-c:v", "mjpeg", "-f", "mjpeg");
+        var starts = Enumerable.Range(0, mjpeg.Length - 2).Where(i => mjpeg[i] == 0xFF && mjpeg[i + 1] == 0xD8 && mjpeg[i + 2] == 0xFF).Append(mjpeg.Length).ToList();
+        return starts.Zip(starts.Skip(1), (start, end) => mjpeg[start..end]).ToList();
+    }
 
     // Access units of an Annex B stream made with access unit delimiters, split at each delimiter.
     public static List<byte[]> AccessUnits(byte[] annexB, bool hevc = false)

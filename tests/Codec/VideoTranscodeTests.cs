@@ -9,9 +9,6 @@ namespace TelreRex.Exporter.Tests.Codec;
 
 public class VideoTranscodeTests
 {
-    private static SourceParameter Source(AVCodecID codec, int width = 320, int height = 240) =>
-        new("camera", new FrameParameter(width, height, AVPixelFormat.AV_PIX_FMT_YUV420P), codec, null, AVCodecID.AV_CODEC_ID_NONE, 25);
-
     private static async Task<(List<MediaPacket> Packets, byte[] Extradata)> TranscodeAsync(List<MediaPacket> input, AVCodecID codec, string text)
     {
         using var transcode = new VideoTranscode(Logs, Source(codec), AVCodecID.AV_CODEC_ID_H264, text);
@@ -69,12 +66,7 @@ public class VideoTranscodeTests
     [Fact]
     public async Task TranscodesMjpegToH264()
     {
-        var mjpeg = Make("mjpeg", "-f", "lavfi", "-i", "testsrc=size=320x240:rate=25:duration=1", "-c:v", "mjpeg", "-f", "mjpeg");
-        var jpegs = Enumerable.Range(0, mjpeg.Length - 2).Where(i => mjpeg[i] == 0xFF && mjpeg[i + 1] == 0xD8 && mjpeg[i + 2] == 0xFF)
-            .Append(mjpeg.Length).ToList();
-        var units = jpegs.Zip(jpegs.Skip(1), (start, end) => mjpeg[start..end]).ToList();
-
-        var (packets, extradata) = await TranscodeAsync(VideoPackets(units, CodecType.MJPEG), AVCodecID.AV_CODEC_ID_MJPEG, "TelreRex");
+        var (packets, extradata) = await TranscodeAsync(VideoPackets(Jpegs("320x240"), CodecType.MJPEG), AVCodecID.AV_CODEC_ID_MJPEG, "TelreRex");
 
         Assert.Equal(25, Decode(extradata, packets, 320, 240).Count);
     }
