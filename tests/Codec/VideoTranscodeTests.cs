@@ -9,9 +9,11 @@ namespace TelreRex.Exporter.Tests.Codec;
 
 public class VideoTranscodeTests
 {
-    private static async Task<(List<MediaPacket> Packets, byte[] Extradata)> TranscodeAsync(List<MediaPacket> input, AVCodecID codec, string text)
+    private static async Task<(List<MediaPacket> Packets, byte[] Extradata)> TranscodeAsync(List<MediaPacket> input, AVCodecID codec, string text,
+        AVPixelFormat format = AVPixelFormat.AV_PIX_FMT_YUV420P)
     {
-        using var transcode = new VideoTranscode(Logs, Source(codec), AVCodecID.AV_CODEC_ID_H264, text);
+        var source = Source(codec) with { Frame = new FrameParameter(320, 240, format) };
+        using var transcode = new VideoTranscode(Logs, source, AVCodecID.AV_CODEC_ID_H264, text);
         var extradata = transcode.OutputParameters.Extradata;
         return (await TransformAsync(transcode, input, AVMediaType.AVMEDIA_TYPE_VIDEO), extradata);
     }
@@ -69,6 +71,18 @@ public class VideoTranscodeTests
         var (packets, extradata) = await TranscodeAsync(VideoPackets(Jpegs("320x240"), CodecType.MJPEG), AVCodecID.AV_CODEC_ID_MJPEG, "TelreRex");
 
         Assert.Equal(25, Decode(extradata, packets, 320, 240).Count);
+    }
+
+    [Fact]
+    public async Task EncodesA444SourceInItsOwnFormat()
+    {
+        var units = AccessUnits(Make("h264", "-f", "lavfi", "-i", "testsrc=size=320x240:rate=25:duration=0.4", "-c:v", "libx264", "-bf", "0",
+            "-x264-params", "aud=1", "-pix_fmt", "yuv444p", "-f", "h264"));
+
+        var (packets, extradata) = await TranscodeAsync(VideoPackets(units, CodecType.H264, isKey: IsH264Idr), AVCodecID.AV_CODEC_ID_H264, "TelreRex",
+            AVPixelFormat.AV_PIX_FMT_YUV444P);
+
+        Assert.Equal(10, Decode(extradata, packets, 320, 240).Count);
     }
 
     [Fact]

@@ -26,7 +26,12 @@ internal sealed class SoftwareBackend : IFilterBackend
         FfmpegUtils.ThrowIfError(ffmpeg.avfilter_link(main, 0, overlay, 0));
         FfmpegUtils.ThrowIfError(ffmpeg.avfilter_link(watermark, 0, overlay, 1));
 
-        return overlay;
+        // The overlay gives yuv420p; the encoder takes the main frame's format.
+        AVFilterContext* format;
+        FfmpegUtils.ThrowIfError(ffmpeg.avfilter_graph_create_filter(&format, ffmpeg.avfilter_get_by_name("format"), "format_out", "pix_fmts=" + ffmpeg.av_get_pix_fmt_name(inputs.MainFormat), null, graph), "Failed to create the format filter");
+        FfmpegUtils.ThrowIfError(ffmpeg.avfilter_link(overlay, 0, format, 0));
+
+        return format;
     }
 
     private static unsafe AVPixelFormat MainFormat(FilterRequest request)
