@@ -109,7 +109,7 @@ public class Fmp4MuxerTests
 
         var sessions = new MemorySessions();
         var audio = new AudioTranscode(NullLogger.Instance, 16000);
-        var muxer = Muxer(sessions, AVCodecID.AV_CODEC_ID_H264, new VideoStreamParameters(AVCodecID.AV_CODEC_ID_H264, 320, 240, units[0]),
+        var muxer = Muxer(sessions, AVCodecID.AV_CODEC_ID_H264, new VideoStreamParameters(AVCodecID.AV_CODEC_ID_H264, 320, 240, H264Headers(units[0])),
             new Fmp4AudioTrackParameters(16000, 1));
         var source = new PacketSource(packets, [AVMediaType.AVMEDIA_TYPE_AUDIO, AVMediaType.AVMEDIA_TYPE_VIDEO]);
         using var pipeline = new Pipeline()
@@ -138,26 +138,27 @@ public class Fmp4MuxerTests
     [Fact]
     public async Task StartsANewFileWhenThePassedThroughH264StreamChanges()
     {
-        var units = AccessUnits(H264("320x240", 2)).Concat(AccessUnits(H264("160x120", 1))).ToList();
+        var units = AccessUnits(H264("320x240", 2, "-slices", "4")).Concat(AccessUnits(H264("160x120", 1, "-slices", "4"))).ToList();
 
         var sessions = await MuxVideoAsync(VideoPackets(units, CodecType.H264, isKey: IsH264Idr), AVCodecID.AV_CODEC_ID_H264);
 
+        // One sample a picture of 4 slices, over the input's duration (90 kHz).
         Assert.Equal(2, sessions.Sessions.Count);
         var (first, second) = (Video(sessions.Sessions[0]), Video(sessions.Sessions[1]));
-        Assert.Equal(("320x240", 50), (first.Size, first.Packets.Count));
-        Assert.Equal(("160x120", 25), (second.Size, second.Packets.Count));
+        Assert.Equal(("320x240", 50, 180000), (first.Size, first.Packets.Count, first.Packets.Sum(p => p[2])));
+        Assert.Equal(("160x120", 25, 90000), (second.Size, second.Packets.Count, second.Packets.Sum(p => p[2])));
     }
 
     [Fact]
     public async Task PassesHevcThrough()
     {
         var hevc = Make("hevc", "-f", "lavfi", "-i", "testsrc=size=320x240:rate=25:duration=1", "-c:v", "libx265",
-            "-x265-params", "aud=1:bframes=0:keyint=25:log-level=error", "-f", "hevc");
+            "-x265-params", "aud=1:bframes=0:keyint=25:slices=4:log-level=error", "-f", "hevc");
         var packets = VideoPackets(AccessUnits(hevc, hevc: true), CodecType.H265);
 
         var stream = Video(Assert.Single((await MuxVideoAsync(packets, AVCodecID.AV_CODEC_ID_HEVC)).Sessions));
 
-        Assert.Equal((AVCodecID.AV_CODEC_ID_HEVC, "320x240", 25), (stream.Codec, stream.Size, stream.Packets.Count));
+        Assert.Equal((AVCodecID.AV_CODEC_ID_HEVC, "320x240", 25, 90000), (stream.Codec, stream.Size, stream.Packets.Count, stream.Packets.Sum(p => p[2])));
     }
 
     [Fact]
@@ -176,9 +177,9 @@ public class Fmp4MuxerTests
         var first = AccessUnits(H264("320x240", 2));
         var second = AccessUnits(H264("160x120", 1));
         var packets = VideoPackets(first.Concat(second), CodecType.H264, isKey: IsH264Idr);
-        packets[first.Count].StreamRestart = new VideoStreamParameters(AVCodecID.AV_CODEC_ID_H264, 160, 120, second[0]);
+        packets[first.Count].StreamRestart = new VideoStreamParameters(AVCodecID.AV_CODEC_ID_H264, 160, 120, H264Headers(second[0]));
 
-        var sessions = await MuxVideoAsync(packets, AVCodecID.AV_CODEC_ID_H264, new VideoStreamParameters(AVCodecID.AV_CODEC_ID_H264, 320, 240, first[0]));
+        var sessions = await MuxVideoAsync(packets, AVCodecID.AV_CODEC_ID_H264, new VideoStreamParameters(AVCodecID.AV_CODEC_ID_H264, 320, 240, H264Headers(first[0])));
 
         Assert.Equal(["320x240", "160x120"], sessions.Sessions.Select(s => Video(s).Size));
     }
@@ -189,7 +190,7 @@ public class Fmp4MuxerTests
         var units = AccessUnits(H264("320x240", 2));
         var sessions = new MemorySessions(refuseWrites: true);
         using var pipeline = new Pipeline().Connect(new PacketSource(VideoPackets(units, CodecType.H264, isKey: IsH264Idr), [AVMediaType.AVMEDIA_TYPE_VIDEO]),
-            Muxer(sessions, AVCodecID.AV_CODEC_ID_H264, new VideoStreamParameters(AVCodecID.AV_CODEC_ID_H264, 320, 240, units[0])));
+            Muxer(sessions, AVCodecID.AV_CODEC_ID_H264, new VideoStreamParameters(AVCodecID.AV_CODEC_ID_H264, 320, 240, H264Headers(units[0]))));
 
         var error = await Assert.ThrowsAsync<PipelineException>(() => pipeline.RunAsync(CancellationToken.None));
 

@@ -100,6 +100,13 @@ internal static class Media
     public static bool IsH264Idr(byte[] unit) => Enumerable.Range(0, unit.Length - 3)
         .Any(i => unit[i] == 0 && unit[i + 1] == 0 && unit[i + 2] == 1 && (unit[i + 3] & 0x1F) == 5);
 
+    // An encoder's extradata for an H.264 access unit: its parameter sets, the unit up to its first slice.
+    public static byte[] H264Headers(byte[] unit)
+    {
+        var slice = Enumerable.Range(1, unit.Length - 4).First(i => unit[i] == 0 && unit[i + 1] == 0 && unit[i + 2] == 1 && (unit[i + 3] & 0x1F) is 1 or 5);
+        return unit[..(unit[slice - 1] == 0 ? slice - 1 : slice)];
+    }
+
     public static unsafe byte[] Bytes(MediaPacket packet) => new Span<byte>(packet.Pointer->data, packet.Pointer->size).ToArray();
 
     // Runs the block between a source of the packets and a sink that keeps what the block pushes.

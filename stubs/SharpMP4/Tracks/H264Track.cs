@@ -1,5 +1,6 @@
-// Stand-in for SharpMP4's H264Track: NAL units (no start codes) in, one length-prefixed sample per slice
-// out; SPS and PPS are kept for the avc1/avcC sample entry, whose picture size is read from the SPS.
+// Stand-in for SharpMP4's H264Track: NAL units (no start codes) in, one sample per picture out (its slices
+// length-prefixed, handed out when the next picture begins), sync for IDR pictures; SPS and PPS are kept for
+// the avc1/avcC sample entry, whose picture size is read from the SPS.
 using SharpH26X;
 using SharpISOBMFF;
 
@@ -23,13 +24,14 @@ public class H264Track : TrackBase
     {
         int nalType = sample[0] & 0x1F;
         output = null;
-        isRandomAccessPoint = nalType == 5;
+        isRandomAccessPoint = false;
         if (nalType == 7)
             _sps = sample;
         else if (nalType == 8)
             _pps = sample;
         else if (nalType is >= 1 and <= 5)
-            output = LengthPrefixed(sample);
+            // A slice whose first_mb_in_slice, ue(v), is 0 (a single 1 bit) begins a picture.
+            AddSlice(sample, nalType is 1 or 2 or 5 && (sample[1] & 0x80) != 0, nalType == 5, out output, out isRandomAccessPoint);
     }
 
     public override void FillTkhdBox(TrackHeaderBox tkhd)

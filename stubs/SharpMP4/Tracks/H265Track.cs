@@ -1,6 +1,7 @@
-// Stand-in for SharpMP4's H265Track: NAL units (no start codes) in, one length-prefixed sample per slice
-// out, sync for IRAP pictures; VPS, SPS and PPS are kept for the hvc1/hvcC sample entry, whose profile,
-// level and picture size are read from the SPS with SharpH265's ProfileTierLevel.
+// Stand-in for SharpMP4's H265Track: NAL units (no start codes) in, one sample per picture out (its slice
+// segments length-prefixed, handed out when the next picture begins), sync for IRAP pictures; VPS, SPS and
+// PPS are kept for the hvc1/hvcC sample entry, whose profile, level and picture size are read from the SPS
+// with SharpH265's ProfileTierLevel.
 using SharpH265;
 using SharpH26X;
 using SharpISOBMFF;
@@ -24,11 +25,12 @@ public class H265Track : TrackBase
     {
         int nalType = (sample[0] >> 1) & 0x3F;
         output = null;
-        isRandomAccessPoint = nalType is >= 16 and <= 23;
+        isRandomAccessPoint = false;
         if (nalType is >= 32 and <= 34)
             _parameterSets[nalType - 32] = sample;
         else if (nalType < 32)
-            output = LengthPrefixed(sample);
+            // first_slice_segment_in_pic_flag, the first bit after the NAL unit header, begins a picture.
+            AddSlice(sample, (sample[2] & 0x80) != 0, nalType is >= 16 and <= 23, out output, out isRandomAccessPoint);
     }
 
     public override void FillTkhdBox(TrackHeaderBox tkhd)

@@ -10,12 +10,15 @@ public interface ITrack
     uint Timescale { get; }
     int DefaultSampleDuration { get; }
 
-    // Output is null when the input makes no sample (e.g. a parameter set).
+    // Output is null when the input makes no sample (e.g. a parameter set, or a slice of the picture being gathered).
     void ProcessSample(byte[] sample, out byte[] output, out bool isRandomAccessPoint);
 }
 
 public abstract class TrackBase : ITrack
 {
+    private readonly List<byte> _picture = [];
+    private bool _pictureIsSync;
+
     public uint TrackID { get; set; }
     public uint Timescale { get; protected set; }
     public int DefaultSampleDuration { get; protected set; }
@@ -31,12 +34,23 @@ public abstract class TrackBase : ITrack
 
     public abstract void ProcessSample(byte[] sample, out byte[] output, out bool isRandomAccessPoint);
 
-    // A NAL unit as an MP4 sample: a 4-byte big-endian length, then the unit.
-    protected static byte[] LengthPrefixed(byte[] nal)
+    // Adds a slice NAL unit, with a 4-byte big-endian length before it, to the picture being gathered; a slice
+    // that begins a new picture hands out the one gathered so far as a sample.
+    protected void AddSlice(byte[] nal, bool beginsPicture, bool isSync, out byte[] output, out bool isRandomAccessPoint)
     {
-        var output = new byte[nal.Length + 4];
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(output, nal.Length);
-        nal.CopyTo(output, 4);
-        return output;
+        isRandomAccessPoint = false;
+        output = beginsPicture ? TakePicture(out isRandomAccessPoint) : null;
+        if (_picture.Count == 0)
+            _pictureIsSync = isSync;
+        _picture.AddRange([(byte)(nal.Length >> 24), (byte)(nal.Length >> 16), (byte)(nal.Length >> 8), (byte)nal.Length, .. nal]);
+    }
+
+    // The picture still gathered, as one sample; null when there is none.
+    public byte[] TakePicture(out bool isSync)
+    {
+        isSync = _pictureIsSync;
+        byte[] picture = _picture.Count > 0 ? [.. _picture] : null;
+        _picture.Clear();
+        return picture;
     }
 }
