@@ -37,8 +37,8 @@ public class VideoTranscodeTests
         Assert.Equal(50, frames.Count);
         Assert.All(frames, f => Assert.Equal(320 * 240, f.Length));
 
-        // The text stands at the centre of each of the 5 x 3 tiles; the tiles' corners are left alone.
-        double Difference(int x, int y) => Enumerable.Range(-4, 9).SelectMany(dy => Enumerable.Range(-12, 25).Select(dx => (dx, dy)))
+        // The text stands at the centre of each of the 5 x 3 tiles; the tiles' corners, and their edges beside the text, are left alone.
+        double Difference(int x, int y, int halfWidth = 12) => Enumerable.Range(-4, 9).SelectMany(dy => Enumerable.Range(-halfWidth, 2 * halfWidth + 1).Select(dx => (dx, dy)))
             .Average(d => Math.Abs(frames[10][(y + d.dy) * 320 + x + d.dx] - plainFrames[10][(y + d.dy) * 320 + x + d.dx]));
         for (int row = 0; row < 3; row++)
         {
@@ -46,6 +46,8 @@ public class VideoTranscodeTests
             {
                 Assert.True(Difference(column * 64 + 32, row * 80 + 40) > 10, $"no watermark in tile {column},{row}");
                 Assert.True(Difference(column * 64 + 14, row * 80 + 6) < 3, $"watermark at the corner of tile {column},{row}");
+                Assert.True(Difference(column * 64 + 3, row * 80 + 40, 3) < 3 && Difference(column * 64 + 60, row * 80 + 40, 3) < 3,
+                    $"watermark at the edges of tile {column},{row}");
             }
         }
     }

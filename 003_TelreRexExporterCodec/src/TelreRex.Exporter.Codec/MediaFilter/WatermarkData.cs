@@ -35,7 +35,7 @@ internal static class WatermarkData
                     ffmpeg.av_opt_set(drawText, "text", text, ffmpeg.AV_OPT_SEARCH_CHILDREN);
                     ffmpeg.av_opt_set(drawText, "expansion", "none", ffmpeg.AV_OPT_SEARCH_CHILDREN);
                     ffmpeg.av_opt_set(drawText, "fontcolor", "white@" + opacity.ToString(CultureInfo.InvariantCulture), ffmpeg.AV_OPT_SEARCH_CHILDREN);
-                    ffmpeg.av_opt_set(drawText, "fontsize", Math.Max(8, tileHeight / 4).ToString(CultureInfo.InvariantCulture), ffmpeg.AV_OPT_SEARCH_CHILDREN);
+                    ffmpeg.av_opt_set(drawText, "fontsize", Math.Max(8, Math.Min(tileHeight / 4, tileWidth / text.Length)).ToString(CultureInfo.InvariantCulture), ffmpeg.AV_OPT_SEARCH_CHILDREN);
                     ffmpeg.av_opt_set(drawText, "x", $"{column * tileWidth}+({tileWidth}-text_w)/2", ffmpeg.AV_OPT_SEARCH_CHILDREN);
                     ffmpeg.av_opt_set(drawText, "y", $"{row * tileHeight}+({tileHeight}-text_h)/2", ffmpeg.AV_OPT_SEARCH_CHILDREN);
                     FfmpegUtils.ThrowIfError(ffmpeg.avfilter_init_str(drawText, null), "Failed to initialize the drawtext filter");
