@@ -134,7 +134,9 @@ internal sealed class FileSource : SourceBlockBase<MediaPacket>
             packet.VideoCodecType = stream->codecpar->codec_id.ToCodecType();
         if (index == _audio)
         {
-            packet.AudioCodecType = stream->codecpar->codec_id.ToCodecType();
+            // A G.726 stream's rate, from its bit rate: ToCodecType labels every one 32 kbit/s.
+            packet.AudioCodecType = stream->codecpar->codec_id != AVCodecID.AV_CODEC_ID_ADPCM_G726 ? stream->codecpar->codec_id.ToCodecType()
+                : stream->codecpar->bit_rate switch { 16000 => CodecType.G726_16k, 24000 => CodecType.G726_24k, 40000 => CodecType.G726_40k, _ => CodecType.G726_32k };
             packet.SampleRate = stream->codecpar->sample_rate;
         }
 

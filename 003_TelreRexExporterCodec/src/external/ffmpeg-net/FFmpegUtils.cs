@@ -115,6 +115,8 @@ public static class FfmpegUtils
             AVCodecID.AV_CODEC_ID_ADPCM_G726 => CodecType.G726_32k,
             AVCodecID.AV_CODEC_ID_G729 => CodecType.G729,
             AVCodecID.AV_CODEC_ID_AAC => CodecType.AAC,
+            AVCodecID.AV_CODEC_ID_MP3 => CodecType.MPA,
+            AVCodecID.AV_CODEC_ID_PCM_S16LE => CodecType.PCM,
             _ => CodecType.Unknown,
         };
     }
