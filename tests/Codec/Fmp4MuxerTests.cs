@@ -136,6 +136,21 @@ public class Fmp4MuxerTests
     }
 
     [Fact]
+    public async Task KeepsThePresentationTimesOfTranscodedBFrames()
+    {
+        var sessions = new MemorySessions();
+        var transcode = new VideoTranscode(Logs, Source(AVCodecID.AV_CODEC_ID_H264), AVCodecID.AV_CODEC_ID_H264, "TelreRex");
+        var source = new PacketSource(VideoPackets(AccessUnits(H264("320x240", 2)), CodecType.H264, isKey: IsH264Idr), [AVMediaType.AVMEDIA_TYPE_VIDEO]);
+        using var pipeline = new Pipeline().Connect(source, transcode).Connect(transcode, Muxer(sessions, AVCodecID.AV_CODEC_ID_H264, transcode.OutputParameters));
+        await pipeline.RunAsync(CancellationToken.None);
+
+        // Every picture once, one frame apart (90 kHz), the last one included.
+        var pts = Video(Assert.Single(sessions.Sessions)).Packets.Select(p => p[1]).Order().ToList();
+        Assert.Equal(50, pts.Count);
+        Assert.All(pts.Zip(pts.Skip(1)), p => Assert.Equal(3600, p.Second - p.First));
+    }
+
+    [Fact]
     public async Task StartsANewFileWhenThePassedThroughH264StreamChanges()
     {
         var units = AccessUnits(H264("320x240", 2, "-slices", "4")).Concat(AccessUnits(H264("160x120", 1, "-slices", "4"))).ToList();

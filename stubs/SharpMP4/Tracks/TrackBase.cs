@@ -12,6 +12,9 @@ public interface ITrack
 
     // Output is null when the input makes no sample (e.g. a parameter set, or a slice of the picture being gathered).
     void ProcessSample(byte[] sample, out byte[] output, out bool isRandomAccessPoint);
+
+    // The picture still gathered, as one sample; null when there is none.
+    byte[] TakePicture(out bool isSync);
 }
 
 public abstract class TrackBase : ITrack
@@ -45,7 +48,6 @@ public abstract class TrackBase : ITrack
         _picture.AddRange([(byte)(nal.Length >> 24), (byte)(nal.Length >> 16), (byte)(nal.Length >> 8), (byte)nal.Length, .. nal]);
     }
 
-    // The picture still gathered, as one sample; null when there is none.
     public byte[] TakePicture(out bool isSync)
     {
         isSync = _pictureIsSync;

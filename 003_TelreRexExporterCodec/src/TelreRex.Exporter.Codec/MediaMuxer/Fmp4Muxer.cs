@@ -239,6 +239,17 @@ internal sealed class Fmp4Muxer : PushBlockBase<MediaPacket>
     /// </summary>
     public void Flush()
     {
+        // A track holds its last picture until the next one begins: write it with its own timing.
+        foreach (var ctx in _tracks.Values)
+        {
+            if (ctx.Track.TakePicture(out var isSync) is { } sample)
+            {
+                var (duration, ctsOffset) = DequeueSampleTiming(ctx);
+                _builder.ProcessRawSample(ctx.TrackId, sample, duration, isSync, ctsOffset);
+                _packetsWritten++;
+            }
+        }
+
         _builder.FinalizeMedia();
     }
 
