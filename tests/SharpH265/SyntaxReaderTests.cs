@@ -89,6 +89,16 @@ public class SyntaxReaderTests
     }
 
     [Fact]
+    public void ReadsColourRemappingPostLutValuesAtTheOutputBitDepth()
+    {
+        // id 0, not cancelled, no signal info, 8-bit input, 10-bit output, empty pre-LUTs, no matrix.
+        var w = new BitWriter().Ue(0).U(1, 0).U(1, 0).U(1, 0).U(8, 8).U(8, 10).U(8, 0).U(8, 0).U(8, 0).U(1, 0);
+        w.U(8, 1).U(16, 0).U(16, 0).U(16, 1023).U(16, 1023).U(8, 0).U(8, 0); // post-LUT: two 16-bit pivots
+
+        Assert.Equal((ulong)w.BitCount, new ColourRemappingInfo(16).Read(new H265Context(), Stream(w.ToArray())));
+    }
+
+    [Fact]
     public void ReadsProfileTierLevelWithSubLayers()
     {
         // general: space 0, tier 0, Main (1), compatible with 1 and 2, progressive + frame only, 43 + 1 zero bits.

@@ -101,7 +101,7 @@ namespace SharpH265
                         post_lut_target_value[i] = new ulong[post_lut_num_val_minus1[i] + 1];
                         for (j = 0; j <= post_lut_num_val_minus1[i]; j++)
                         {
-                            bitsRead += stream.ReadUnsignedIntVariable(bitsRead, (ulong)(((colour_remap_input_bit_depth + 7) >> 3) << 3), ref post_lut_coded_value[i][j], "post_lut_coded_value");
+                            bitsRead += stream.ReadUnsignedIntVariable(bitsRead, (ulong)(((colour_remap_output_bit_depth + 7) >> 3) << 3), ref post_lut_coded_value[i][j], "post_lut_coded_value");
                             bitsRead += stream.ReadUnsignedIntVariable(bitsRead, (ulong)(((colour_remap_output_bit_depth + 7) >> 3) << 3), ref post_lut_target_value[i][j], "post_lut_target_value");
                         }
                     }
