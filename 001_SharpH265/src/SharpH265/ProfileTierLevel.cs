@@ -266,7 +266,9 @@ public class ProfileTierLevel : IItuSerializable
                     bitCount += stream.ReadUnsignedInt(bitCount, 1, ref sub_layer_one_picture_only_constraint_flag[j], "sub_layer_one_picture_only_constraint_flag");
                     bitCount += stream.ReadUnsignedInt(bitCount, 1, ref sub_layer_lower_bit_rate_constraint_flag[j], "sub_layer_lower_bit_rate_constraint_flag");
 
-                    if (sub_layer_profile_idc[j] == 5 || sub_layer_profile_compatibility_flag[j][5] != 0)
+                    if (sub_layer_profile_idc[j] == 5 || sub_layer_profile_compatibility_flag[j][5] != 0 ||
+                        sub_layer_profile_idc[j] == 9 || sub_layer_profile_compatibility_flag[j][9] != 0 ||
+                        sub_layer_profile_idc[j] == 10 || sub_layer_profile_compatibility_flag[j][10] != 0)
                     {
                         bitCount += stream.ReadUnsignedInt(bitCount, 1, ref sub_layer_max_14bit_constraint_flag[j], "sub_layer_max_14bit_constraint_flag");
                         bitCount += stream.ReadUnsignedInt(bitCount, 33, ref sub_layer_reserved_zero_33bits[j], "sub_layer_reserved_zero_33bits");
