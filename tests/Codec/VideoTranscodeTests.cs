@@ -1,5 +1,7 @@
 using FFmpeg.AutoGen;
+using TelreRex.Exporter.Codec;
 using TelreRex.Exporter.Codec.Common;
+using TelreRex.Exporter.Codec.Exceptions;
 using TelreRex.Exporter.Codec.MediaTranscoder;
 using TelreRex.Exporter.Codec.Models;
 using TelreRex.Exporter.Core;
@@ -99,5 +101,13 @@ public class VideoTranscodeTests
         Assert.Equal("VideoDecoder", root.BlockName);
         Assert.Equal(PipelineErrorCode.DecodingFailed, root.Code);
         Assert.Contains("no FFmpeg decoder", root.Message);
+    }
+
+    [Fact]
+    public void AnFFmpegErrorWithoutAMessageStillSaysWhatFailed()
+    {
+        var error = Assert.Throws<FFmpegException>(() => ffmpeg.AVERROR(ffmpeg.EINVAL).ThrowIfError());
+
+        Assert.Contains("Invalid argument", error.Message);
     }
 }

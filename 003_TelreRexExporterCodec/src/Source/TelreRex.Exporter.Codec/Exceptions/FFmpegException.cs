@@ -8,7 +8,7 @@ public class FFmpegException : Exception
     private readonly int? _errorCode;
     private readonly string _message;
 
-    public FFmpegException(int errorCode)
+    public FFmpegException(int errorCode) : base(CreateMessage(errorCode))
     {
         _errorCode = errorCode;
         _message = CreateMessage(errorCode);
