@@ -37,7 +37,7 @@ internal sealed class VideoFilter : IDisposable
         if (_disposed)
             return reulst;
 
-        _lastPts.Enqueue(frame.Pointer->pts);
+        var pts = frame.Pointer->pts;
 
         if (!SubmitFrame(frame, out var code))
         {
@@ -45,6 +45,8 @@ internal sealed class VideoFilter : IDisposable
             _logger.LogWarning("Watermark filter rejected the frame: {Error}", FfmpegUtils.DecodeMessage(code));
             return reulst;
         }
+
+        _lastPts.Enqueue(pts);
 
         while (!cancellationToken.IsCancellationRequested)
         {
