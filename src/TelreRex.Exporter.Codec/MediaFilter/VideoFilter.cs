@@ -17,7 +17,7 @@ internal sealed class VideoFilter : IDisposable
 
     private unsafe AVFilterGraph* _filterGraph;
     private bool _disposed = false;
-    private Queue<long> _lastPts = new Queue<long>(10);
+    private Queue<long> _pendingPts = new Queue<long>(10);
 
     public unsafe VideoFilter(AVFilterGraph* filterGraph, AVFilterContext* bufferSrcCtx, AVFilterContext* bufferSrcWatermarkCtx, AVFilterContext* bufferSinkCtx, MediaFrame watermark, ILogger logger)
     {
@@ -31,11 +31,11 @@ internal sealed class VideoFilter : IDisposable
 
     public unsafe List<MediaFrame> Process(MediaFrame frame, CancellationToken cancellationToken, out bool failed)
     {
-        var reulst = new List<MediaFrame>();
+        var result = new List<MediaFrame>();
         failed = false;
 
         if (_disposed)
-            return reulst;
+            return result;
 
         var pts = frame.Pointer->pts;
 
@@ -43,10 +43,10 @@ internal sealed class VideoFilter : IDisposable
         {
             failed = true;
             _logger.LogWarning("Watermark filter rejected the frame: {Error}", FfmpegUtils.DecodeMessage(code));
-            return reulst;
+            return result;
         }
 
-        _lastPts.Enqueue(pts);
+        _pendingPts.Enqueue(pts);
 
         while (!cancellationToken.IsCancellationRequested)
         {
@@ -55,10 +55,10 @@ internal sealed class VideoFilter : IDisposable
 
             if (ret >= 0)
             {
-                if (_lastPts.TryDequeue(out var lastPts))
-                    outFrame.Pointer->pts = lastPts;
+                if (_pendingPts.TryDequeue(out var pendingPts))
+                    outFrame.Pointer->pts = pendingPts;
 
-                reulst.Add(outFrame);
+                result.Add(outFrame);
                 continue;
             }
 
@@ -72,7 +72,7 @@ internal sealed class VideoFilter : IDisposable
             break;
         }
 
-        return reulst;
+        return result;
     }
 
     // Push the frame into the watermark buffer before the main buffer.
