@@ -71,7 +71,7 @@ static class Logger
             Console.ForegroundColor = ConsoleColor.DarkGray;
             Console.Write($"[{DateTime.Now:HH:mm:ss.fff} ");
             Console.ForegroundColor = ConsoleColor.White;
-            Console.BackgroundColor = GetBackGroundColor(logLevel);
+            Console.BackgroundColor = GetBackgroundColor(logLevel);
             Console.Write(LogLevels[logLevel] ?? "");
             Console.BackgroundColor = DefaultBackgroundColor;
             Console.ForegroundColor = ConsoleColor.DarkGray;
@@ -81,7 +81,7 @@ static class Logger
         }
     }
 
-    private static ConsoleColor GetBackGroundColor(LogLevel logLevel)
+    private static ConsoleColor GetBackgroundColor(LogLevel logLevel)
     {
         return logLevel switch
         {

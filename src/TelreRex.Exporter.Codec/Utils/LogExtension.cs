@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 
 namespace TelreRex.Exporter.Codec.Utils;
 
-static class LogExtention
+static class LogExtension
 {
     internal static int Convert(this LogLevel level)
     {
