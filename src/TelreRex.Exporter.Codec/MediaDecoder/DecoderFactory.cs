@@ -28,8 +28,6 @@ public static class DecoderFactory
         var deviceType = AVHWDeviceType.AV_HWDEVICE_TYPE_NONE;
         hwFramesCtx = null;
 
-        hwPixelFormat = AVPixelFormat.AV_PIX_FMT_NONE;
-
         var deviceTypes = HwDevicePriority.ToList();
         if (!HardwareDeviceManager.UseNvidia)
             deviceTypes.Remove(AVHWDeviceType.AV_HWDEVICE_TYPE_CUDA);
@@ -143,7 +141,7 @@ public static class DecoderFactory
             return null;
         }
 
-        FfmpegUtils.LogHwFramesContext(logger, LogLevel.Debug, "Decoder", (*codecContext).hw_frames_ctx);
+        FfmpegUtils.LogHwFramesContext(logger, LogLevel.Debug, "Decoder", codecContext->hw_frames_ctx);
 
         return new AvCodecContextWrapper(codecContext);
     }

@@ -332,7 +332,7 @@ public sealed class VideoTranscode : TransformBlockBase<MediaPacket, MediaPacket
     /// </summary>
     private static unsafe BufferRefWrapper? RefFramesPool(MediaFrame frame)
     {
-        var source = (*frame.Pointer).hw_frames_ctx;
+        var source = frame.Pointer->hw_frames_ctx;
         return source == null ? null : new BufferRefWrapper(ffmpeg.av_buffer_ref(source));
     }
 
@@ -408,14 +408,14 @@ public sealed class VideoTranscode : TransformBlockBase<MediaPacket, MediaPacket
     {
         public static FrameShape Of(MediaFrame frame)
         {
-            var framesCtx = (*frame.Pointer).hw_frames_ctx;
+            var framesCtx = frame.Pointer->hw_frames_ctx;
             AVPixelFormat swFormat = frame.PixelFormat;
             IntPtr device = IntPtr.Zero;
             if (framesCtx != null)
             {
-                var pool = (AVHWFramesContext*)(*framesCtx).data;
-                swFormat = (*pool).sw_format;
-                device = (IntPtr)(*pool).device_ctx;
+                var pool = (AVHWFramesContext*)framesCtx->data;
+                swFormat = pool->sw_format;
+                device = (IntPtr)pool->device_ctx;
             }
 
             return new FrameShape(
@@ -424,8 +424,8 @@ public sealed class VideoTranscode : TransformBlockBase<MediaPacket, MediaPacket
                 frame.PixelFormat,
                 swFormat,
                 device,
-                (*frame.Pointer).colorspace,
-                (*frame.Pointer).color_range);
+                frame.Pointer->colorspace,
+                frame.Pointer->color_range);
         }
 
         public override string ToString()

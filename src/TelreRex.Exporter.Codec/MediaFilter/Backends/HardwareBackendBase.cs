@@ -67,7 +67,7 @@ internal abstract class HardwareBackendBase : IFilterBackend
             $"Failed to create the {OverlayFilterName} filter");
 
         // Create a new reference for each filter; sharing the pointer leads to a double free filter_graph_free
-        (*overlay).hw_device_ctx = ffmpeg.av_buffer_ref(inputs.Device.Pointer);
+        overlay->hw_device_ctx = ffmpeg.av_buffer_ref(inputs.Device.Pointer);
 
         FfmpegUtils.ThrowIfError(ffmpeg.avfilter_link(mainHead, 0, overlay, 0));
         FfmpegUtils.ThrowIfError(ffmpeg.avfilter_link(watermark, 0, overlay, 1));
@@ -96,7 +96,7 @@ internal abstract class HardwareBackendBase : IFilterBackend
             FfmpegUtils.ThrowIfError(ffmpeg.avfilter_graph_create_filter(&filter, ffmpeg.avfilter_get_by_name(node.Name), node.Label, node.Args, null, graph),
                 $"Failed to create the {node.Name} filter");
 
-            (*filter).hw_device_ctx = ffmpeg.av_buffer_ref(inputs.Device.Pointer);
+            filter->hw_device_ctx = ffmpeg.av_buffer_ref(inputs.Device.Pointer);
 
             FfmpegUtils.ThrowIfError(ffmpeg.avfilter_link(head, 0, filter, 0));
             head = filter;
