@@ -1,4 +1,4 @@
-using System.Collections.Generic;
+using SharpMP4.Builders;
 
 namespace TelreRex.Exporter.Codec.MediaMuxer;
 
@@ -7,5 +7,5 @@ namespace TelreRex.Exporter.Codec.MediaMuxer;
 /// </summary>
 internal sealed record Fmp4Segment(
     CustomFragmentedMp4Builder Builder,
-    SharpMP4.Builders.FragmentedBlobOutput Output,
+    FragmentedBlobOutput Output,
     List<TrackCtx> Tracks);

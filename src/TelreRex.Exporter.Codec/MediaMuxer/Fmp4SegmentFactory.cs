@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using TelreRex.Exporter.Codec.Models;
 using FFmpeg.AutoGen;
 using TelreRex.Exporter.Core;
-using TelreRex.Exporter.Codec.MediaMuxer;
 using SharpMP4.Builders;
 using SharpMP4.Tracks;
 
@@ -103,8 +102,8 @@ internal sealed class Fmp4SegmentFactory
 
         ITrack? videoTrackInterface = sourceConfig.VideoCodecId switch
         {
-            AVCodecID.AV_CODEC_ID_H264 => new SharpMP4.Tracks.H264Track(videoTrackTimescale, videoFrameDuration),
-            AVCodecID.AV_CODEC_ID_HEVC => new SharpMP4.Tracks.H265Track(videoTrackTimescale, videoFrameDuration),
+            AVCodecID.AV_CODEC_ID_H264 => new H264Track(videoTrackTimescale, videoFrameDuration),
+            AVCodecID.AV_CODEC_ID_HEVC => new H265Track(videoTrackTimescale, videoFrameDuration),
             AVCodecID.AV_CODEC_ID_MJPEG => new MjpegTrack(
                 sourceConfig.Frame.Width > 0 ? (ushort)sourceConfig.Frame.Width : (ushort)0,
                 sourceConfig.Frame.Height > 0 ? (ushort)sourceConfig.Frame.Height : (ushort)0,

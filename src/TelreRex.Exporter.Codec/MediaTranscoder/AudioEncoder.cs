@@ -4,6 +4,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 
 using TelreRex.Exporter.Codec.Common;
+using TelreRex.Exporter.Core;
 
 using System;
 using System.Collections.Generic;
@@ -196,7 +197,7 @@ internal unsafe partial class AudioEncoder : IDisposable
             packet.DecompressionTimestamp = SamplesToTicks(packet.DecompressionTimestamp + _codecContext->initial_padding);
             packet.Duration = SamplesToDurationTicks(packet.Duration);
             packet.MediaType = AVMediaType.AVMEDIA_TYPE_AUDIO;
-            packet.AudioCodecType = TelreRex.Exporter.Core.CodecType.AAC;
+            packet.AudioCodecType = CodecType.AAC;
             packet.SampleRate = _sampleRate;
             packets.Add(packet);
         }

@@ -1,3 +1,4 @@
+using FFmpeg.AutoGen;
 using Microsoft.Extensions.Logging;
 using TelreRex.Exporter.Codec.Common;
 using TelreRex.Exporter.Codec.Exceptions;
@@ -45,7 +46,7 @@ public partial class AudioTranscode : TransformBlockBase<MediaPacket, MediaPacke
         _decoder = new AudioDecoder();
         _resampler = new AudioResampler();
         _encoder = new AudioEncoder(logger);
-        _resampler.SetOutputFormat(FFmpeg.AutoGen.AVSampleFormat.AV_SAMPLE_FMT_FLTP, sampleRate, channels);
+        _resampler.SetOutputFormat(AVSampleFormat.AV_SAMPLE_FMT_FLTP, sampleRate, channels);
         _encoder.Initialize(sampleRate, channels);
     }
 
@@ -72,7 +73,7 @@ public partial class AudioTranscode : TransformBlockBase<MediaPacket, MediaPacke
                     await FlushAndPushAsync(cancellationToken);
 
                     var flushPacket = MediaPacket.CreateFlushPacket(1);
-                    flushPacket.MediaType = FFmpeg.AutoGen.AVMediaType.AVMEDIA_TYPE_AUDIO;
+                    flushPacket.MediaType = AVMediaType.AVMEDIA_TYPE_AUDIO;
                     await PushToOutputAsync(flushPacket, cancellationToken);
 
                     _logger.LogInformation(
@@ -135,17 +136,17 @@ public partial class AudioTranscode : TransformBlockBase<MediaPacket, MediaPacke
     private unsafe MediaFrame? CreateSilenceFrame(int samples)
     {
         var frame = MediaFrame.CreateFlushFrame();
-        frame.Pointer->format = (int)FFmpeg.AutoGen.AVSampleFormat.AV_SAMPLE_FMT_FLTP;
+        frame.Pointer->format = (int)AVSampleFormat.AV_SAMPLE_FMT_FLTP;
         frame.Pointer->nb_samples = samples;
         frame.Pointer->sample_rate = _sampleRate;
-        FFmpeg.AutoGen.ffmpeg.av_channel_layout_default(&frame.Pointer->ch_layout, _channels);
-        if (FFmpeg.AutoGen.ffmpeg.av_frame_get_buffer(frame, 0) < 0)
+        ffmpeg.av_channel_layout_default(&frame.Pointer->ch_layout, _channels);
+        if (ffmpeg.av_frame_get_buffer(frame, 0) < 0)
         {
             frame.Dispose();
             return null;
         }
 
-        FFmpeg.AutoGen.ffmpeg.av_samples_set_silence(frame.Pointer->extended_data, 0, samples, _channels, FFmpeg.AutoGen.AVSampleFormat.AV_SAMPLE_FMT_FLTP);
+        ffmpeg.av_samples_set_silence(frame.Pointer->extended_data, 0, samples, _channels, AVSampleFormat.AV_SAMPLE_FMT_FLTP);
         return frame;
     }
 
