@@ -23,7 +23,7 @@ internal sealed class Fmp4SegmentFactory
     public Fmp4SegmentFactory(byte[] videoExtradata, ulong maxFragmentLengthInMs, Fmp4AudioTrackParameters? audioOutput)
     {
         VideoExtradata = videoExtradata;
-        _maxFragmentLengthInMs = maxFragmentLengthInMs < 10 ? (ulong)2000 : maxFragmentLengthInMs;
+        _maxFragmentLengthInMs = maxFragmentLengthInMs < 10 ? 2000 : maxFragmentLengthInMs;
         _audioOutput = audioOutput;
     }
 
@@ -47,7 +47,7 @@ internal sealed class Fmp4SegmentFactory
     public Fmp4Segment CreateSegment(SourceParameter sourceConfig, TimeSpan duration)
     {
         var output = new FragmentedBlobOutput();
-        var maxDurationMs = duration > TimeSpan.Zero ? (ulong)duration.TotalMilliseconds : (ulong)0;
+        var maxDurationMs = duration > TimeSpan.Zero ? (ulong)duration.TotalMilliseconds : 0;
         var builder = new CustomFragmentedMp4Builder(output, _maxFragmentLengthInMs, maxDurationMs);
 
         var videoTrack = AddVideoTrack(builder, VideoExtradata, sourceConfig);
@@ -95,8 +95,7 @@ internal sealed class Fmp4SegmentFactory
     /// </returns>
     private static TrackCtx AddVideoTrack(IMp4Builder builder, byte[] videoExtradata, SourceParameter sourceConfig)
     {
-        var timescale = 90000;
-        var videoTrackTimescale = (uint)Math.Max(1, timescale);
+        const uint videoTrackTimescale = 90000;
         var videoFrameRate = sourceConfig.Fps > 0 ? sourceConfig.Fps : 25;
         var videoFrameDuration = (int)Math.Round(videoTrackTimescale / videoFrameRate);
 
@@ -127,7 +126,7 @@ internal sealed class Fmp4SegmentFactory
 
         builder.AddTrack(videoTrackInterface);
 
-        var track = new TrackCtx
+        return new TrackCtx
         {
             TrackId = videoTrackInterface.TrackID,
             MediaType = AVMediaType.AVMEDIA_TYPE_VIDEO,
@@ -136,8 +135,6 @@ internal sealed class Fmp4SegmentFactory
             NominalSampleDuration = Math.Max(1, videoTrackInterface.DefaultSampleDuration),
             Track = videoTrackInterface,
         };
-
-        return track;
     }
 
 
@@ -157,14 +154,14 @@ internal sealed class Fmp4SegmentFactory
             return null;
         }
         var audioTimescale = (uint)Math.Max(1, audioOutput.Value.SampleRate);
-        var audioTrack = new AACTrack((byte)Math.Max(1, audioOutput.Value.Channels), audioTimescale, (ushort)16)
+        var audioTrack = new AACTrack((byte)Math.Max(1, audioOutput.Value.Channels), audioTimescale, 16)
         {
             Language = "und",
         };
 
         builder.AddTrack(audioTrack);
 
-        var track = new TrackCtx
+        return new TrackCtx
         {
             TrackId = audioTrack.TrackID,
             MediaType = AVMediaType.AVMEDIA_TYPE_AUDIO,
@@ -173,8 +170,6 @@ internal sealed class Fmp4SegmentFactory
             NominalSampleDuration = Math.Max(1, audioTrack.DefaultSampleDuration),
             Track = audioTrack,
         };
-
-        return track;
     }
 
     /// <summary>
@@ -182,8 +177,7 @@ internal sealed class Fmp4SegmentFactory
     /// </summary>
     private static TrackCtx AddSubtitleTrack(IMp4Builder builder, SourceParameter sourceConfig)
     {
-        var timescale = 90000;
-        var subtitleTrackTimescale = (uint)Math.Max(1, timescale);
+        const uint subtitleTrackTimescale = 90000;
         var subtitleFrameDuration = TimeSpan.FromSeconds(1);
         var subtitleTrack = new Tx3gTrack(
             subtitleTrackTimescale,
@@ -197,7 +191,7 @@ internal sealed class Fmp4SegmentFactory
 
         builder.AddTrack(subtitleTrack);
 
-        var track = new TrackCtx
+        return new TrackCtx
         {
             TrackId = subtitleTrack.TrackID,
             MediaType = AVMediaType.AVMEDIA_TYPE_SUBTITLE,
@@ -206,8 +200,6 @@ internal sealed class Fmp4SegmentFactory
             NominalSampleDuration = Math.Max(1, subtitleTrack.DefaultSampleDuration),
             Track = subtitleTrack,
         };
-
-        return track;
     }
 
 }
