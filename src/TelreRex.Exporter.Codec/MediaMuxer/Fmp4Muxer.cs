@@ -209,7 +209,7 @@ internal sealed class Fmp4Muxer : PushBlockBase<MediaPacket>
             return;
         }
 
-        /* Strip codec specifc information. */
+        /* Strip codec specific information. */
         ctx.Track.ProcessSample(new Span<byte>(packet.Pointer->data, packet.Pointer->size).ToArray(), out var audioSample, out var isSyncAudio);
 
         if (audioSample != null)
@@ -602,9 +602,6 @@ internal sealed class Fmp4Muxer : PushBlockBase<MediaPacket>
             return BitConverter.ToInt32(new byte[] { 0x00, 0x00, 0x00, 0x00 }).ToString("x");
         }
 
-        return BitConverter.ToInt32(
-            guid.HasValue
-                ? guid.Value.ToByteArray()[..4]
-                : null!).ToString("x");
+        return BitConverter.ToInt32(guid.Value.ToByteArray()[..4]).ToString("x");
     }
 }

@@ -29,13 +29,11 @@ internal sealed class Tx3gSampleEntry : SampleEntry
         ReservedSampleEntry = new byte[6];
         DataReferenceIndex = 1;
 
-        VerticalJustification = -1; // Bottom
-
         DefaultTextBox = new RectRecord { Top = 0, Left = 0, Bottom = height, Right = width };
         DefaultTextBox.SetParent(this);
 
         // Default style (font 1 / font size 18 / white) + font table holding the "Serif" font name.
-        var defaultStyle = new StyleRecord
+        DefaultStyle = new StyleRecord
         {
             StartChar = 0,
             EndChar = 0,
@@ -44,7 +42,6 @@ internal sealed class Tx3gSampleEntry : SampleEntry
             FontSize = 18,
             TextColor = new byte[] { 255, 255, 255, 255 },
         };
-        DefaultStyle = defaultStyle;
         DefaultStyle.SetParent(this);
 
         // fontTable: defines the font referenced by the default style's FontId
