@@ -91,5 +91,5 @@ public sealed class Pipeline : IDisposable
 
 	public int Progress => _components.OfType<IProgressBlock>().FirstOrDefault()?.Progress ?? 0;
 
-	public IUploadSessionResult? SessionResult => _components.OfType<IProgressBlock>().FirstOrDefault()?.Result ?? null;
+	public IUploadSessionResult? SessionResult => _components.OfType<IProgressBlock>().FirstOrDefault()?.Result;
 }
