@@ -41,7 +41,7 @@ namespace SharpH265
                 throw new ArgumentException("Context should be of type H265Context");
             }
 
-            var size = (ulong)0;
+            ulong size = 0;
 
             uint i = 0;
             var zeroIdx = -1;

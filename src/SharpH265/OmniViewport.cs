@@ -31,7 +31,7 @@ namespace SharpH265
                 throw new ArgumentException("Context should be of type H265Context");
             }
 
-            var size = (ulong)0;
+            ulong size = 0;
             uint i = 0;
 
             size += stream.ReadUnsignedInt(size, 10, ref omni_viewport_id, "omni_viewport_id");

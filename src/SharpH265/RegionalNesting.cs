@@ -34,7 +34,7 @@ namespace SharpH265
                 throw new ArgumentException("Context should be of type H265Context");
             }
 
-            var size = (ulong)0;
+            ulong size = 0;
 
             uint i = 0;
             uint j = 0;

@@ -25,7 +25,7 @@ namespace SharpH265
                 throw new ArgumentException("Context should be of type H265Context");
             }
 
-            var size = (ulong)0;
+            ulong size = 0;
             uint i = 0;
 
             reserved_sei_message_payload_byte = new byte[payloadSize];

@@ -29,7 +29,7 @@ namespace SharpH265
                 throw new ArgumentException("Context should be of type H265Context");
             }
 
-            var size = (ulong)0;
+            ulong size = 0;
 
             size += stream.ReadUnsignedInt(size, 1, ref sphere_rotation_cancel_flag, "sphere_rotation_cancel_flag");
             if (sphere_rotation_cancel_flag == 0)
