@@ -26,7 +26,7 @@ internal class FFDictionary : UnsafeWrapper<AVDictionary>
     {
         var ptr = Pointer;
         av_dict_set(&ptr, key, value, 0);
-        UpdatePointer(ptr); // Incase the pointer changed
+        UpdatePointer(ptr); // In case the pointer changed
     }
 
     public void Copy(Dictionary<string, string> dictionary)

@@ -15,7 +15,7 @@ internal abstract class HardwareBackendBase : IFilterBackend
     protected abstract string OverlayFilterName { get; }
     // Name of the filter used for the main frame scaling, e.g scale_cuda
     protected abstract string ScaleFilterName { get; }
-    // Software pixel format fo the watermark frame pool, e.g AV_PIX_FMT_YUVA420P
+    // Software pixel format for the watermark frame pool, e.g AV_PIX_FMT_YUVA420P
     protected abstract AVPixelFormat WatermarkSwFormat { get; }
     // Number of frames preallocated for the watermark pool; 0 leaves it to be grown on demand.
     // Backends that pin the hardware frames meanwhile the consumer keeps them alive
