@@ -8,12 +8,16 @@ namespace EncoderMachine;
 
 internal static class WatermarkData
 {
+    // FFmpeg's drawtext draws through FreeType, which is not safe from two threads at once: one graph at a time.
+    private static readonly Lock DrawLock = new();
+
     /// <summary>
     /// A transparent RGBA frame of the full size with the text drawn columns × rows times, centred in
     /// each tile, at the given opacity. FFmpeg's drawtext filter draws it.
     /// </summary>
     public static unsafe MediaFrame GetTiledWatermarkFrame(int width, int height, string text, float opacity, int columns, int rows)
     {
+        using var drawScope = DrawLock.EnterScope();
         var graph = ffmpeg.avfilter_graph_alloc();
         if (graph == null)
             throw new FFmpegException("Failed to allocate the watermark graph");
