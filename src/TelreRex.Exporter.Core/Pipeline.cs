@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
 
 namespace TelreRex.Exporter.Core;
 
@@ -29,8 +30,6 @@ public sealed class Pipeline : IDisposable
 		ConcurrentBag<(Exception Exception, long FailureOrder)> exceptions = [];
 		using CancellationTokenSource cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
-		long failureOrder = 0;
-
 		await Task.WhenAll(
 			_components.Select(async component =>
 			{
@@ -46,7 +45,7 @@ public sealed class Pipeline : IDisposable
 						return;
 					}
 
-					long order = Interlocked.Increment(ref failureOrder);
+					long order = ex is PipelineBlockException blockException ? blockException.Timestamp : Stopwatch.GetTimestamp();
 					if (!cts.IsCancellationRequested)
 					{
 						cts.Cancel();

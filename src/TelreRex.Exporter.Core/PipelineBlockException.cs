@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 namespace TelreRex.Exporter.Core;
 
 public class PipelineBlockException(
@@ -6,4 +8,7 @@ public class PipelineBlockException(
     : Exception($"Pipeline block '{blockName}' failed: {innerException.Message}", innerException)
 {
     public string BlockName { get; } = blockName;
+
+    // When the failure was made, on one clock for all threads: the pipeline orders its failures by it.
+    public long Timestamp { get; } = Stopwatch.GetTimestamp();
 }
