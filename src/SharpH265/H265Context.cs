@@ -80,27 +80,22 @@ public class H265Context : IItuContext
         UsedByCurrPicS1[stRpsIdx] = s1.ConvertAll(e => e.Used).ToArray();
     }
 
-    // (7-63), (7-65) and (7-71) for an explicitly coded set.
+    // (7-65), (7-67) and (7-68) for an explicitly coded set.
     public void OnUsedByCurrPicS0Flag(uint i, ulong stRpsIdx, StRefPicSet stRefPicSet)
     {
-        if (i == 0)
-            StartExplicitSet(stRpsIdx, stRefPicSet);
-
         DeltaPocS0[stRpsIdx][i] = (i == 0 ? 0 : DeltaPocS0[stRpsIdx][i - 1]) - (long)(stRefPicSet.DeltaPocS0Minus1[i] + 1);
         UsedByCurrPicS0[stRpsIdx][i] = stRefPicSet.UsedByCurrPicS0Flag[i];
     }
 
-    // (7-64), (7-66) and (7-71) for an explicitly coded set.
+    // (7-66), (7-69) and (7-70) for an explicitly coded set.
     public void OnUsedByCurrPicS1Flag(uint i, ulong stRpsIdx, StRefPicSet stRefPicSet)
     {
-        if (i == 0 && stRefPicSet.NumNegativePics == 0)
-            StartExplicitSet(stRpsIdx, stRefPicSet);
-
         DeltaPocS1[stRpsIdx][i] = (i == 0 ? 0 : DeltaPocS1[stRpsIdx][i - 1]) + (long)(stRefPicSet.DeltaPocS1Minus1[i] + 1);
         UsedByCurrPicS1[stRpsIdx][i] = stRefPicSet.UsedByCurrPicS1Flag[i];
     }
 
-    private void StartExplicitSet(ulong stRpsIdx, StRefPicSet stRefPicSet)
+    // (7-63), (7-64) and (7-71) for an explicitly coded set, an empty one too.
+    public void OnNumPositivePics(ulong stRpsIdx, StRefPicSet stRefPicSet)
     {
         NumNegativePics[stRpsIdx] = stRefPicSet.NumNegativePics;
         NumPositivePics[stRpsIdx] = stRefPicSet.NumPositivePics;

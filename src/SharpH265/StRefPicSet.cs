@@ -79,6 +79,7 @@ public class StRefPicSet : IItuSerializable
         {
             bitCount += stream.ReadUnsignedIntGolomb(bitCount, ref num_negative_pics, "num_negative_pics");
             bitCount += stream.ReadUnsignedIntGolomb(bitCount, ref num_positive_pics, "num_positive_pics");
+            h265Context.OnNumPositivePics(stRpsIdx, this);
 
             delta_poc_s0_minus1 = new ulong[num_negative_pics];
             used_by_curr_pic_s0_flag = new byte[num_negative_pics];
