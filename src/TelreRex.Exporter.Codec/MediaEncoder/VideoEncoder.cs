@@ -60,7 +60,7 @@ internal sealed class VideoEncoder : IDisposable
         context->height = parameter.FrameParameter.Height;
         context->framerate = av_d2q(parameter.Fps > 0 ? parameter.Fps : 25, 1000);
         context->time_base = TicksTimeBase;
-        context->gop_size = (int)Math.Max(1, Math.Round(parameter.Fps));
+        context->gop_size = (int)Math.Max(1, Math.Round(av_q2d(context->framerate)));
         context->flags |= AV_CODEC_FLAG_GLOBAL_HEADER;
         if (hwFramesCtx is not null)
         {
