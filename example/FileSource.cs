@@ -25,42 +25,51 @@ internal sealed class FileSource : SourceBlockBase<MediaPacket>
         AVFormatContext* format = null;
         FfmpegUtils.ThrowIfError(ffmpeg.avformat_open_input(&format, path, null, null), $"Cannot open {path}");
         _format = format;
-        FfmpegUtils.ThrowIfError(ffmpeg.avformat_find_stream_info(_format, null), "Cannot read the streams");
-        _video = ffmpeg.av_find_best_stream(_format, AVMediaType.AVMEDIA_TYPE_VIDEO, -1, -1, null, 0);
-        _audio = ffmpeg.av_find_best_stream(_format, AVMediaType.AVMEDIA_TYPE_AUDIO, -1, -1, null, 0);
-        _subtitle = ffmpeg.av_find_best_stream(_format, AVMediaType.AVMEDIA_TYPE_SUBTITLE, -1, -1, null, 0);
-        if (_subtitle >= 0 && _format->streams[_subtitle]->codecpar->codec_id != AVCodecID.AV_CODEC_ID_MOV_TEXT)
-            _subtitle = -1;
-        if (_video < 0)
-            throw new InvalidOperationException($"{path} has no video");
+        try
+        {
+            FfmpegUtils.ThrowIfError(ffmpeg.avformat_find_stream_info(_format, null), "Cannot read the streams");
+            _video = ffmpeg.av_find_best_stream(_format, AVMediaType.AVMEDIA_TYPE_VIDEO, -1, -1, null, 0);
+            _audio = ffmpeg.av_find_best_stream(_format, AVMediaType.AVMEDIA_TYPE_AUDIO, -1, -1, null, 0);
+            _subtitle = ffmpeg.av_find_best_stream(_format, AVMediaType.AVMEDIA_TYPE_SUBTITLE, -1, -1, null, 0);
+            if (_subtitle >= 0 && _format->streams[_subtitle]->codecpar->codec_id != AVCodecID.AV_CODEC_ID_MOV_TEXT)
+                _subtitle = -1;
+            if (_video < 0)
+                throw new InvalidOperationException($"{path} has no video");
 
-        var video = _format->streams[_video];
-        var filter = video->codecpar->codec_id switch
-        {
-            AVCodecID.AV_CODEC_ID_H264 => "h264_mp4toannexb",
-            AVCodecID.AV_CODEC_ID_HEVC => "hevc_mp4toannexb",
-            _ => null,
-        };
-        if (filter != null)
-        {
-            AVBSFContext* annexB;
-            FfmpegUtils.ThrowIfError(ffmpeg.av_bsf_alloc(ffmpeg.av_bsf_get_by_name(filter), &annexB));
-            _annexB = annexB;
-            ffmpeg.avcodec_parameters_copy(_annexB->par_in, video->codecpar);
-            _annexB->time_base_in = video->time_base;
-            FfmpegUtils.ThrowIfError(ffmpeg.av_bsf_init(_annexB), $"Cannot start {filter}");
+            var video = _format->streams[_video];
+            var filter = video->codecpar->codec_id switch
+            {
+                AVCodecID.AV_CODEC_ID_H264 => "h264_mp4toannexb",
+                AVCodecID.AV_CODEC_ID_HEVC => "hevc_mp4toannexb",
+                _ => null,
+            };
+            if (filter != null)
+            {
+                AVBSFContext* annexB;
+                FfmpegUtils.ThrowIfError(ffmpeg.av_bsf_alloc(ffmpeg.av_bsf_get_by_name(filter), &annexB));
+                _annexB = annexB;
+                ffmpeg.avcodec_parameters_copy(_annexB->par_in, video->codecpar);
+                _annexB->time_base_in = video->time_base;
+                FfmpegUtils.ThrowIfError(ffmpeg.av_bsf_init(_annexB), $"Cannot start {filter}");
+            }
+
+            var fps = ffmpeg.av_q2d(video->avg_frame_rate);
+            var audio = _audio >= 0 ? _format->streams[_audio]->codecpar : null;
+            Parameters = new SourceParameter(
+                Path.GetFileName(path),
+                new FrameParameter(video->codecpar->width, video->codecpar->height, (AVPixelFormat)video->codecpar->format),
+                video->codecpar->codec_id,
+                audio == null ? null : new AudioParameter(audio->sample_rate, audio->ch_layout.nb_channels, AVSampleFormat.AV_SAMPLE_FMT_FLTP),
+                audio == null ? AVCodecID.AV_CODEC_ID_NONE : audio->codec_id,
+                fps > 0 ? fps : 25);
+            Duration = TimeSpan.FromTicks(Math.Max(0, _format->duration) * TimeSpan.TicksPerSecond / ffmpeg.AV_TIME_BASE);
         }
-
-        var fps = ffmpeg.av_q2d(video->avg_frame_rate);
-        var audio = _audio >= 0 ? _format->streams[_audio]->codecpar : null;
-        Parameters = new SourceParameter(
-            Path.GetFileName(path),
-            new FrameParameter(video->codecpar->width, video->codecpar->height, (AVPixelFormat)video->codecpar->format),
-            video->codecpar->codec_id,
-            audio == null ? null : new AudioParameter(audio->sample_rate, audio->ch_layout.nb_channels, AVSampleFormat.AV_SAMPLE_FMT_FLTP),
-            audio == null ? AVCodecID.AV_CODEC_ID_NONE : audio->codec_id,
-            fps > 0 ? fps : 25);
-        Duration = TimeSpan.FromTicks(Math.Max(0, _format->duration) * TimeSpan.TicksPerSecond / ffmpeg.AV_TIME_BASE);
+        catch
+        {
+            // Closes what the constructor opened: the caller never gets the source to dispose.
+            Dispose();
+            throw;
+        }
     }
 
     public SourceParameter Parameters { get; }
